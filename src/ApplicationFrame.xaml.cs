@@ -67,6 +67,7 @@ namespace VideoBrowser
                 return;
             }
             InitializeComponent();
+            VideoTreeView.ItemsSource = m_videoDS.Chapters;
 
             AppPrefs prefs = AppPrefs.GetInstance();
             Width = prefs.AppFrame.Width;
