@@ -439,9 +439,9 @@ namespace VideoBrowser
             IsPointerInputCaptured = false;
             // On release, apply the single position saved during the drag, then resume playback if
             // the storyboard was paused.
-            if ( m_nCapturedTimeLineChangeMS > 0 )
+            if ( m_nCapturedTimeLineChangeMS >= 0 )
                 m_VideoSB.Seek( VideoDock, 
-                    TimeSpan.FromSeconds( m_nCapturedTimeLineChangeMS / 1000 ), TimeSeekOrigin.BeginTime );
+                    TimeSpan.FromMilliseconds( m_nCapturedTimeLineChangeMS ), TimeSeekOrigin.BeginTime );
             m_nCapturedTimeLineChangeMS = -1;
             CanClickMediaToPlay = false;
             if (m_VideoSB.GetIsPaused(VideoDock))
@@ -454,11 +454,11 @@ namespace VideoBrowser
         private void timelineSlider_LostStylusCapture(object sender, StylusEventArgs e)
         {
             IsPointerInputCaptured = false;
-            // The stylus path keeps the same rules as the mouse path: one deferred whole-second
-            // seek, then resume.
-            if ( m_nCapturedTimeLineChangeMS > 0 )
+            // The stylus path keeps the same rules as the mouse path: one deferred seek to the
+            // exact millisecond, then resume.
+            if ( m_nCapturedTimeLineChangeMS >= 0 )
                 m_VideoSB.Seek( VideoDock, 
-                    TimeSpan.FromSeconds( m_nCapturedTimeLineChangeMS / 1000 ), TimeSeekOrigin.BeginTime );
+                    TimeSpan.FromMilliseconds( m_nCapturedTimeLineChangeMS ), TimeSeekOrigin.BeginTime );
             m_nCapturedTimeLineChangeMS = -1;
             CanClickMediaToPlay = false;
             if (m_VideoSB.GetIsPaused(VideoDock))
