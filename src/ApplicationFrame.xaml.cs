@@ -471,7 +471,7 @@ namespace VideoBrowser
         // handle tree events
         private void VideoTreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            if (m_bGuardSelection)
+            if (m_bGuardSelection || m_bForcingTreeSeek)
                 return;
             // The load is posted so that it runs after the tree has finished its own selection
             // processing. Without a UI context it runs at once.
