@@ -624,8 +624,9 @@ namespace VideoBrowser
                 // leaves the result "", which makes the combined path relative.
                 string strRegKey = "SOFTWARE" + "\\" + "Cyrofen" + "\\" + "Media" + "\\" + "Cyrofen Content";
                 RegistryKey hkcu = Microsoft.Win32.Registry.LocalMachine;
-                RegistryKey key = hkcu.OpenSubKey(strRegKey);
-                string strVidDir = (string)key.GetValue("Path");
+                string strVidDir;
+                using (RegistryKey key = hkcu.OpenSubKey(strRegKey))
+                    strVidDir = (string)key.GetValue("Path");
                 strVidDir = Path.Combine(strVidDir, "Languages");
                 strVidDir = Path.Combine(strVidDir, strOverRideLang);
                 dirPath = Path.Combine(strVidDir, "Videos");
