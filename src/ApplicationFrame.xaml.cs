@@ -691,8 +691,8 @@ namespace VideoBrowser
                 return false; // there isn't a valid web site
             uint dwFlags = 0; // dont' need this
             // When the connection check fails, the user is told and nothing is opened.
-            bool DoNotUseIt = NativeMethods.InternetGetConnectedState(ref dwFlags,0 );
-            if(!DoNotUseIt)
+            bool bConnected = NativeMethods.InternetGetConnectedState(ref dwFlags,0 );
+            if(!bConnected)
             {
                 //Can't connect to Internet 
                 MessageBox.Show(this, Properties.Resources.InternetRequired, Properties.Resources.AppName, MessageBoxButton.OK, MessageBoxImage.Hand);
