@@ -622,10 +622,9 @@ namespace VideoBrowser
             {
                 // The content root is read from the Path value under this HKLM key. Any failure
                 // leaves the result "", which makes the combined path relative.
-                string strRegKey = "SOFTWARE" + "\\" + "Cyrofen" + "\\" + "Media" + "\\" + "Cyrofen Content";
-                RegistryKey hkcu = Microsoft.Win32.Registry.LocalMachine;
+                string strRegKey = "SOFTWARE\\Cyrofen\\Media\\Cyrofen Content";
                 string strVidDir;
-                using (RegistryKey key = hkcu.OpenSubKey(strRegKey))
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(strRegKey))
                     strVidDir = (string)key.GetValue("Path");
                 strVidDir = Path.Combine(strVidDir, "Languages");
                 strVidDir = Path.Combine(strVidDir, strOverRideLang);
