@@ -59,7 +59,7 @@ namespace VideoBrowser
             // if we can't initialize the data source properly then we're done
             if(!m_videoDS.Initialize())
             {
-                MessageBoxResult result = MessageBox.Show(Properties.Resources.BadXMLFile, Properties.Resources.AppName, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(Properties.Resources.BadXMLFile, Properties.Resources.AppName, MessageBoxButton.OK, MessageBoxImage.Hand);
                 // The window content is still built before shutting down, and the constructor
                 // returns before any preferences are applied.
                 InitializeComponent();
@@ -155,7 +155,7 @@ namespace VideoBrowser
             prefs.GeneralSettings.LastChapter = pos.nChapter;
             prefs.GeneralSettings.LastSegment = pos.nSegment;
             // Saved as whole milliseconds and restored in VideoElementMediaOpened.
-            prefs.GeneralSettings.LastTimeMS = (int)this.timelineSlider.Value;
+            prefs.GeneralSettings.LastTimeMS = (int)timelineSlider.Value;
 
             PeldavelInterop.AppPrefManager.Shutdown();
 
@@ -284,7 +284,7 @@ namespace VideoBrowser
             CaptionLine1.Text = "";
             CaptionLine2.Text = "";
             // At exactly zero no caption is shown, even if a caption would start at 0.
-            if(time == new TimeSpan(0,0,0))
+            if(time == TimeSpan.Zero)
                 return;
             foreach ( Caption cap in m_SrtReader.Captions )
             {
